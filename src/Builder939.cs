@@ -308,7 +308,7 @@ internal static class Builder939
         // null and SetValue throws.
         AccessTools.Field(typeof(EnemyContent), "_setup").SetValue(content, Setup);
         AccessTools.Field(typeof(EnemyContent), "_spawnObjects").SetValue(content, new List<GameObject> { root });
-        Modules.Enemies.RegisterEnemy(content);
+        REPOLib.Modules.Enemies.RegisterEnemy(content);
 
         Plugin.Log.LogInfo($"Registered SCP-939 (tier {Plugin.Difficulty.Value}, {animation.GetClipCount()} animations, scale {unit:0.00}).");
         return;
