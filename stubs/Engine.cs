@@ -300,6 +300,7 @@ namespace UnityEngine
             if (!o) return;
             if (o is GameObject g)
             {
+                g.destroyed = true;
                 foreach (var child in g.transform.Walk().Skip(1).Reverse().ToList()) Kill(child.gameObject);
                 foreach (var c in g.components.ToList()) Kill(c);
                 g.transform.Unlink();

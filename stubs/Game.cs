@@ -72,7 +72,7 @@ public class Enemy : MonoBehaviour
     private void Update() => StunTimer -= Time.deltaTime;
 }
 
-// Walks the enemy straight at its destination (the navmesh is flat).
+// Walks the enemy straight at its destination across the flat navmesh, keeping its own height.
 public class EnemyNavMeshAgent : MonoBehaviour
 {
     public float DefaultSpeed = 2f, DefaultAcceleration = 8f;
@@ -84,7 +84,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
     public void SetDestination(Vector3 target) => destination = target;
     public void Stop(float time) { stopLeft = time; AgentVelocity = Vector3.zero; }
     public void ResetPath() => destination = null;
-    public void Warp(Vector3 position) { transform.position = position; AgentVelocity = Vector3.zero; }
+    public void Warp(Vector3 position) { transform.position = new Vector3(position.x, transform.position.y, position.z); AgentVelocity = Vector3.zero; }
 
     private void Update()
     {
@@ -92,7 +92,7 @@ public class EnemyNavMeshAgent : MonoBehaviour
         stopLeft -= Time.deltaTime;
         var was = transform.position;
         if (destination.HasValue && stopLeft <= 0f)
-            transform.position = Vector3.MoveTowards(was, destination.Value, (overrideLeft > 0f ? speed : DefaultSpeed) * Time.deltaTime);
+            transform.position = Vector3.MoveTowards(was, new Vector3(destination.Value.x, was.y, destination.Value.z), (overrideLeft > 0f ? speed : DefaultSpeed) * Time.deltaTime);
         AgentVelocity = (transform.position - was) / Mathf.Max(Time.deltaTime, 1e-4f);
     }
 }
@@ -271,3 +271,6 @@ public static class SemiFunc
             if (Vector3.Distance(e.transform.position, position) < range * e.rangeMultiplier) e.Set(position, pathfindOnly);
     }
 }
+
+// The Robe's own behaviour, which 939's build removes.
+public class EnemyRobe : MonoBehaviour { }

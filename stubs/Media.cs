@@ -34,9 +34,9 @@ namespace UnityEngine
         private float playedAt = -1f;
         public bool isPlaying => playedAt >= 0f && clip && (loop || Time.time - playedAt < clip.length);
 
-        public void Play() { if (!clip) return; playedAt = Time.time; Print(clip, volume); }
+        public void Play() { if (!clip) return; playedAt = Time.time; Print(clip); }
         public void Stop() => playedAt = -1f;
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { if (c) Print(c, volumeScale); }
+        public void PlayOneShot(AudioClip c, float volumeScale = 1f) { if (c) Print(c); }
         public static void PlayClipAtPoint(AudioClip c, Vector3 position, float volume = 1f)
         {
             if (!c) return;
@@ -44,7 +44,7 @@ namespace UnityEngine
             go.AddComponent<AudioSource>().PlayOneShot(c, volume);
             Destroy(go, c.length);
         }
-        private void Print(AudioClip c, float v) => Console.WriteLine($"[sound] {name}: {c.name} ({c.samples} samples, volume {v:0.00})");
+        private void Print(AudioClip c) => Console.WriteLine($"[sound] {name}: {c.name} ({c.samples} samples)");
     }
 
     public class AudioListener : Behaviour { }
