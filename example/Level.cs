@@ -220,6 +220,7 @@ namespace SCP939.Example
                     Console.WriteLine($"[939] {shown} at ({at.x:0.0}, {at.z:0.0})");
                 }
             }
+            if (Scp) Console.WriteLine($"[939] now {Scp.state} at ({Scp.transform.position.x:0.0}, {Scp.transform.position.z:0.0})");
             if (Local) Console.WriteLine($"[you] health {Local.playerHealth.health}");
             var muffle = Object.FindAnyObjectByType<AudioLowPassFilter>();
             if (muffle) Console.WriteLine($"[you] hearing muffled, low-pass {muffle.cutoffFrequency:0} Hz");
