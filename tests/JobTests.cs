@@ -25,7 +25,7 @@ namespace SCP939.Tests
         [Theory]
         [InlineData("move Alice sprint", -9, 9, true)]
         [InlineData("move Alice walk", -5, 9, true)]
-        [InlineData("move Alice walk", 0, 4, false)]
+        [InlineData("move Alice walk", 0, 5, false)]
         [InlineData("move Alice crouch", -3, 9, false)]
         [InlineData("talk Alice 2", -15, 9, true)]
         [InlineData("noise -8 9", 20, -20, true)]
@@ -110,6 +110,11 @@ namespace SCP939.Tests
             var samples = new float[clip.samples];
             clip.GetData(samples, 0);
             for (var i = 0; i < 23000; i++) Assert.Equal(Example.Level.Tone(i), samples[i], 1f / 16384f);
+            // Hiding, he comes out only for noises within 14 m.
+            Play("noise -8 -8", "wait 0.5");
+            Assert.Equal(State.Lure, Scp.state);
+            Play("noise 12 3", "wait 0.5");
+            Assert.NotEqual(State.Lure, Scp.state);
         }
 
         [Fact]
@@ -181,6 +186,7 @@ namespace SCP939.Tests
         {
             var printed = Play("online", "player Alice 20 20", "player Bob 0 0", "spawn 5 -3", "wait 3", "move Bob sprint", "wait 1.5");
             Assert.Contains("[rpc] Scp939_StateRPC to Others", printed);
+            Assert.Contains("[rpc] Scp939_SoundRPC to All", printed);
             Assert.Contains("[rpc] Scp939_StrikeRPC to player 2", printed);
             var bob = Player("Bob");
             Assert.Equal(100, bob.playerHealth.health);
