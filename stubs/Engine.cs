@@ -8,8 +8,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    [Flags] public enum HideFlags { None = 0, DontSaveInEditor = 4, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    [Flags] public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
     [AttributeUsage(AttributeTargets.Field)] public class SerializeField : Attribute { }
 
     public class Object
@@ -132,7 +132,6 @@ namespace UnityEngine
                 else if (!value && live) { live = false; Engine.Call(this, "OnDisable"); }
             }
         }
-        public bool isActiveAndEnabled => live;
     }
 
     public class Coroutine { internal IEnumerator routine; internal MonoBehaviour owner; internal float until; }
@@ -162,10 +161,7 @@ namespace UnityEngine
         public Vector3 lossyScale => parent ? Vector3.Scale(parent.lossyScale, localScale) : localScale;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
         public Transform root => parent ? parent.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public Vector3 TransformPoint(Vector3 p)
@@ -179,7 +175,6 @@ namespace UnityEngine
             var v = Quaternion.Inverse(localRotation) * (p - localPosition);
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
         public Matrix4x4 localToWorldMatrix => parent ? parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale) : Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Matrix4x4 worldToLocalMatrix

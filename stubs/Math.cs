@@ -87,7 +87,6 @@ namespace UnityEngine
             var pitch = (float)(-Math.Atan2(forward.y, Math.Sqrt(forward.x * forward.x + forward.z * forward.z)) * 180 / Math.PI);
             return Euler(pitch, yaw, 0f);
         }
-        public static float Angle(Quaternion a, Quaternion b) => (float)(Math.Acos(Math.Min(1f, Math.Abs(Dot(a, b)))) * 2 * 180 / Math.PI);
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t);
@@ -114,10 +113,6 @@ namespace UnityEngine
             for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) for (var k = 0; k < 4; k++) o.m[r * 4 + c] += a[r, k] * b[k, c];
             return o;
         }
-        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
-            this[0, 0] * p.x + this[0, 1] * p.y + this[0, 2] * p.z + this[0, 3],
-            this[1, 0] * p.x + this[1, 1] * p.y + this[1, 2] * p.z + this[1, 3],
-            this[2, 0] * p.x + this[2, 1] * p.y + this[2, 2] * p.z + this[2, 3]);
     }
 
     public static class Mathf
@@ -174,7 +169,7 @@ namespace UnityEngine
 
     public static class LayerMask
     {
-        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "", "", "", "", "", "", "", "PhysGrabObject", "PhysGrabObjectHinge", "PhysGrabObjectCart", "StaticGrabObject", "Player" };
+        private static readonly string[] names = { "Default", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "PhysGrabObject", "PhysGrabObjectHinge", "PhysGrabObjectCart", "StaticGrabObject" };
         public static int NameToLayer(string name) => Array.IndexOf(names, name);
         public static int GetMask(params string[] layers) { var m = 0; foreach (var l in layers) if (NameToLayer(l) >= 0) m |= 1 << NameToLayer(l); return m; }
     }

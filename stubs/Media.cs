@@ -13,11 +13,10 @@ namespace UnityEngine
     {
         private float[] data;
         public int samples => data.Length;
-        public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => (float)samples / frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, data = new float[lengthSamples * channels], channels = channels, frequency = frequency };
+            new AudioClip { name = name, data = new float[lengthSamples * channels], frequency = frequency };
         public bool SetData(float[] values, int offset) { for (var i = 0; i < values.Length; i++) data[(offset + i) % data.Length] = values[i]; return true; }
         public bool GetData(float[] values, int offset) { for (var i = 0; i < values.Length; i++) values[i] = data[(offset + i) % data.Length]; return true; }
     }
@@ -66,7 +65,6 @@ namespace UnityEngine
             return recording;
         }
         public static void End(string device) => recording = null;
-        public static bool IsRecording(string device) => recording;
         public static int GetPosition(string device) => recording ? position : 0;
         internal static void Advance(float dt)
         {
@@ -138,7 +136,6 @@ namespace UnityEngine
         public Texture GetTexture(string n) => values.TryGetValue(Shader.PropertyToID(n), out var v) ? v as Texture : null;
         public void SetColor(string n, Color c) => SetColor(Shader.PropertyToID(n), c);
         public void SetColor(int id, Color c) => values[id] = c;
-        public Color GetColor(string n) => values.TryGetValue(Shader.PropertyToID(n), out var v) ? (Color)v : default;
         public void SetFloat(string n, float f) => SetFloat(Shader.PropertyToID(n), f);
         public void SetFloat(int id, float f) => values[id] = f;
         public float GetFloat(string n) => values.TryGetValue(Shader.PropertyToID(n), out var v) ? (float)v : 0f;
@@ -294,7 +291,7 @@ namespace UnityEngine
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemShapeType { Sphere }
     public enum ParticleSystemRenderMode { Billboard }
 
     public class ParticleSystem : Component
