@@ -50,7 +50,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
         public GameObject(string name = "New Game Object") : this(name, true) { }
         internal GameObject(string name, bool track)
@@ -84,10 +83,8 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => transform.GetComponent<T>();
-        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
     }
 
     public class Component : Object
@@ -105,7 +102,7 @@ namespace UnityEngine
 
         public bool CompareTag(string t) => gameObject.tag == t;
         public T GetComponent<T>() => gameObject.components.OfType<T>().FirstOrDefault();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public T[] GetComponents<T>() => gameObject.components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             transform.Walk().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
