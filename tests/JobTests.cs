@@ -88,14 +88,19 @@ namespace SCP939.Tests
         }
 
         [Fact]
-        public void TheCloudReddensAndMufflesALocalPlayerInsideUntilHeLeavesOrItEnds()
+        public void TheCloudMufflesAPlayerInsideUntilSheLeavesOrItEndsAndCarriesHerStepsTwiceAsFar()
         {
             Plugin.LureChance.Value = 0f;
             Plugin.CloudChance.Value = 1f;
             Assert.Contains("[939] Cloud", Play("player Alice 20 20", "spawn 0 0", "wait 2.5", "noise 1 1", "wait 10"));
             Assert.Contains("hearing muffled", Play("player Alice 0.5 0.5", "wait 2"));
             Assert.DoesNotContain("hearing muffled", Play("player Alice 20 20", "wait 2"));
-            Play("player Alice 0.5 0.5", "wait 25");
+            // In the cloud her steps carry twice their 5.5 m.
+            Play("player Alice 0.5 0.5");
+            for (var i = 0; i < 100 && Flat(Scp.transform.position, Player("Alice").transform.position) < 8f; i++) Play("wait 0.1");
+            Play("move Alice walk", "wait 0.5");
+            Assert.DoesNotContain(Scp.state, Calm);
+            Play("wait 25");
             Assert.DoesNotContain("hearing muffled", Play("wait 1"));
         }
 
