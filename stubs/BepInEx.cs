@@ -81,7 +81,12 @@ namespace BepInEx.Configuration
             foreach (var group in entries.GroupBy(e => e.section))
             {
                 lines.Add($"[{group.Key}]");
-                foreach (var e in group) lines.AddRange(new[] { "", e.description == null ? null : "## " + e.description, $"{e.key} = {e.value}" }.Where(l => l != null));
+                foreach (var e in group)
+                {
+                    lines.Add("");
+                    if (e.description != null) lines.Add("## " + e.description);
+                    lines.Add($"{e.key} = {e.value}");
+                }
                 lines.Add("");
             }
             File.WriteAllLines(path, lines);

@@ -272,6 +272,7 @@ namespace UnityEngine
         {
             if (!(c is Behaviour b) || b.destroyed) return;
             if (!b.awoken) { b.awoken = true; Call(b, "Awake"); }
+            // Awake may have destroyed it.
             if (b.enabled && !b.live && !b.destroyed && b.gameObject.activeInHierarchy) { b.live = true; Call(b, "OnEnable"); }
         }
 
@@ -292,7 +293,7 @@ namespace UnityEngine
             if (o is GameObject g)
             {
                 g.destroyed = true;
-                foreach (var child in g.transform.Walk().Skip(1).Reverse().ToList()) Kill(child.gameObject);
+                foreach (Transform child in g.transform) Kill(child.gameObject);
                 foreach (var c in g.components.ToList()) Kill(c);
                 g.transform.Unlink();
             }
