@@ -804,10 +804,11 @@ namespace SCP939
         private void Hit(PlayerAvatar p, int damage, int kind)
         {
             if (!p || !p.playerHealth) return;
+            int health = p.playerHealth.health;
             p.playerHealth.HurtOther(damage, Vector3.zero, false, SemiFunc.EnemyGetIndex(enemy), false);
-            // The knockback applies only when the damage is less than the health read here. A
+            // The knockback applies only when the damage is less than the health before the hit. A
             // lunge throws harder and longer (55, 1.4 s) than a claw (30, 0.8 s).
-            if (p.playerHealth.health > damage && p.tumble)
+            if (health > damage && p.tumble)
             {
                 Vector3 push = p.transform.position - transform.position;
                 push.y = 0f;

@@ -47,11 +47,12 @@ namespace SCP939.Tests
 
         [Theory]
         [InlineData(true, "hurt for 9999", 0)]
-        [InlineData(false, "hurt for 30", 70)]
+        [InlineData(false, "hurt for 50", 50)]
         public void TheLungeStrikesTheHeardPlayerThenLandsAndSearches(bool kills, string hurt, int left)
         {
             Plugin.LungeKills.Value = kills;
-            Plugin.LungeDamage.Value = 30;
+            // Half her health: she survives it, so she tumbles.
+            Plugin.LungeDamage.Value = 50;
             var printed = Play("player Alice 0 0", "spawn 5 -3", "wait 3", "move Alice sprint", "wait 1.5", "move Alice still", "wait 3");
             Assert.True(printed.IndexOf("[939] Crouch") < printed.IndexOf("[939] Lunge") && printed.IndexOf("[939] Lunge") < printed.IndexOf("[939] Land")
                         && printed.IndexOf("[939] Land") < printed.IndexOf("[939] Search"));
