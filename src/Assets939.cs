@@ -1,19 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using REPOLib;
-using REPOLib.Objects.Sdk;
-using REPOLib.Modules;
-using Photon.Pun;
 using UnityEngine;
-using UnityEngine.AI;
-using HarmonyLib;
-using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
-using Quaternion = UnityEngine.Quaternion;
 
 namespace SCP939
 {

@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.Events;
 using HarmonyLib;
-using REPOLib;
 using REPOLib.Objects.Sdk;
 
 namespace SCP939;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using BepInEx.Configuration;
 using SCP939.Example;
 using UnityEngine;
 using Xunit;
