@@ -31,9 +31,9 @@ internal static class Builder939
         // Set before any throw below, so a failed build is not attempted again on a later call.
         tried = true;
 
-        // The empty list only seeds Concat. `s &&` skips null or destroyed setups, and the first
-        // name containing "Robe" across tiers 1 to 3 wins.
-        var setup = new List<EnemySetup>().Concat(director.enemiesDifficulty1)
+        // `s &&` skips null or destroyed setups, and the first name containing "Robe" across tiers
+        // 1 to 3 wins.
+        var setup = director.enemiesDifficulty1
                                     .Concat(director.enemiesDifficulty2)
                                     .Concat(director.enemiesDifficulty3)
                                     .FirstOrDefault(s => s && s.name.Contains("Robe"));
@@ -43,7 +43,7 @@ internal static class Builder939
         }
 
         // Takes the first spawn prefab with an EnemyParent; the rest are ignored.
-        var chassis = new List<PrefabRef>(setup.spawnObjects).Select(r => r?.Prefab)
+        var chassis = setup.spawnObjects.Select(r => r?.Prefab)
                                                              .FirstOrDefault(p => p && p.GetComponent<EnemyParent>());
         if (chassis == null)
         {
@@ -68,10 +68,10 @@ internal static class Builder939
             throw new Exception("The Robe prefab is missing its Enemy or EnemyRigidbody.");
         }
 
-        var mixer = new List<AudioSource>(root.GetComponentsInChildren<AudioSource>(true)).Select(a => a.outputAudioMixerGroup)
+        var mixer = root.GetComponentsInChildren<AudioSource>(true).Select(a => a.outputAudioMixerGroup)
             .FirstOrDefault(g => g);
 
-        var sourceMat = new List<Renderer>(root.GetComponentsInChildren<Renderer>(true)).Where(r => r is not ParticleSystemRenderer)
+        var sourceMat = root.GetComponentsInChildren<Renderer>(true).Where(r => r is not ParticleSystemRenderer)
             .Select(r => r.sharedMaterial)
             .FirstOrDefault(m => m);
 
@@ -107,12 +107,12 @@ internal static class Builder939
             source.playOnAwake = false;
         }
 
-        var sawn = enemy.GetComponent<EnemyStateSpawn>();
-        if (sawn)
+        var spawn = enemy.GetComponent<EnemyStateSpawn>();
+        if (spawn)
         {
             // A fresh UnityEvent drops every listener wired on the chassis, including calls into
             // the EnemyRobe scripts removed above.
-            sawn.OnSpawn = new UnityEvent();
+            spawn.OnSpawn = new UnityEvent();
         }
 
         var vision = enemy.GetComponent<EnemyVision>();
@@ -208,20 +208,20 @@ internal static class Builder939
             idle.SampleAnimation(model, 0);
         }
 
-        var head = B("DEF-Head");
-        var contacts = Contacts.Select(B).Where(t => t).ToArray();
+        var head = Bone("DEF-Head");
+        var contacts = Contacts.Select(Bone).Where(t => t).ToArray();
         // Both heights are in unscaled model space. A rig without DEF-Head falls back to 2.2, and
         // one with no contact bones gives a sole of 0.
         var lift = head ? model.transform.InverseTransformPoint(head.position).y : 2.2f;
         var sole = contacts.Length > 0 ? contacts.Min(t => model.transform.InverseTransformPoint(t.position).y) : 0f;
 
-        var here = Vector3.zero;
-        var hips = B("DEF-Hips");
+        var midpoint = Vector3.zero;
+        var hips = Bone("DEF-Hips");
         if (head && hips)
         {
             // Only the horizontal offset is kept, so centring does not move the model vertically.
-            here = model.transform.InverseTransformPoint((head.position + hips.position) * 0.5f);
-            here.y = 0f;
+            midpoint = model.transform.InverseTransformPoint((head.position + hips.position) * 0.5f);
+            midpoint.y = 0f;
         }
 
         // Model units to body units, with 0.2 of headroom over the head bone and a floor of 0.5 on
@@ -234,9 +234,9 @@ internal static class Builder939
         model.transform.localRotation = Quaternion.identity;
         // ColliderFloor runs here, before RebuildBody and AddLimbColliders, so the floor comes
         // from the chassis colliders alone; moved after them, the new body capsule and limb
-        // capsules would change it. The -here * unit term shifts the head-hips midpoint over the
-        // body origin.
-        model.transform.localPosition = -here * unit + Vector3.up * ColliderFloor(erb.transform);
+        // capsules would change it. The -midpoint * unit term shifts the head-hips midpoint over
+        // the body origin.
+        model.transform.localPosition = -midpoint * unit + Vector3.up * ColliderFloor(erb.transform);
 
         if (health)
         {
@@ -312,7 +312,7 @@ internal static class Builder939
         Plugin.Log.LogInfo($"Registered SCP-939 (tier {Plugin.Difficulty.Value}, {animation.GetClipCount()} animations, scale {unit:0.00}).");
         return;
 
-        Transform B(string n)
+        Transform Bone(string n)
         {
             // Walks the whole model on each call and returns the first exact name match, or null.
             return model.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == n);
@@ -524,15 +524,15 @@ internal static class Builder939
         {
             // Holds the first direct child that is itself a skinned bone. Leaf bones have none and
             // get no capsule.
-            var parent = new List<Transform>(bone.Cast<Transform>()).FirstOrDefault(c => bones.Contains(c));
-            if (!parent)
+            var child = bone.Cast<Transform>().FirstOrDefault(c => bones.Contains(c));
+            if (!child)
             {
                 continue;
             }
 
             // The segment is in the bone's local space; scaled by lossyScale.x
             // it is compared in world units, so short segments are skipped.
-            var segment = parent.localPosition;
+            var segment = child.localPosition;
             if (segment.magnitude * bone.lossyScale.x < 0.12f)
             {
                 continue;
@@ -575,7 +575,6 @@ internal static class Builder939
                 continue;
             }
 
-            var para = collider.transform;
             IEnumerable<Vector3> corners;
             switch (collider)
             {
@@ -615,7 +614,7 @@ internal static class Builder939
             {
                 // The local corner goes to world space and then into body space, so collider
                 // offsets, rotations and scales all count.
-                low = Mathf.Min(low, body.InverseTransformPoint(para.TransformPoint(corner)).y);
+                low = Mathf.Min(low, body.InverseTransformPoint(collider.transform.TransformPoint(corner)).y);
             }
         }
 
