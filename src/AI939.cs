@@ -258,8 +258,8 @@ namespace SCP939
                 if (!Alive(p)) continue;
                 float d = Vector3.Distance(p.transform.position, from);
                 // The cloud is tested 1 m above the feet.
-                bool thick = AmnesticCloud.Inside(p.transform.position + Vector3.up);
-                float veil = thick ? 2f : 1f;
+                bool inCloud = AmnesticCloud.Inside(p.transform.position + Vector3.up);
+                float carry = inCloud ? 2f : 1f;
 
                 float heard = 0f;
                 // Crouched, crawling or tumbling players make no footstep noise.
@@ -278,7 +278,7 @@ namespace SCP939
                 if (heard <= 0f) continue;
                 // Example: sprinting gives 13 m. At scale 1 inside the cloud that is 26 m, and
                 // behind a wall 14.3 m.
-                heard *= scale * veil;
+                heard *= scale * carry;
                 if (Blocked(from, p.transform.position + Vector3.up * 1.2f, p)) heard *= 0.55f;
 
                 if (d <= heard)
@@ -592,9 +592,9 @@ namespace SCP939
                         // His spot is in a door's swing: go for the nearest player, or find another spot.
                         doorCheck = 1f;
                         // Only players within 5 m of him are picked.
-                        PlayerAvatar poke = null; float db = 5f;
+                        PlayerAvatar poke = null; float best = 5f;
                         foreach (var p in SemiFunc.PlayerGetList()) if (Alive(p))
-                        { float d = Vector3.Distance(p.transform.position, Feet()); if (d < db) { db = d; poke = p; } }
+                        { float d = Vector3.Distance(p.transform.position, Feet()); if (d < best) { best = d; poke = p; } }
                         if (poke) { Heard(poke.transform.position, poke); break; }
                         if (FindHidingSpot(out Vector3 next))
                         {
@@ -1011,11 +1011,11 @@ namespace SCP939
             p = transform.position;
             PlayerAvatar nearest = null;
             float best = float.MaxValue;
-            foreach (var g in SemiFunc.PlayerGetList())
-                if (Alive(g))
+            foreach (var player in SemiFunc.PlayerGetList())
+                if (Alive(player))
                 {
-                    float d = Vector3.Distance(g.transform.position, transform.position);
-                    if (d < best) { best = d; nearest = g; }
+                    float d = Vector3.Distance(player.transform.position, transform.position);
+                    if (d < best) { best = d; nearest = player; }
                 }
 
             Vector3 away = nearest ? transform.position - nearest.transform.position : transform.forward;
@@ -1147,7 +1147,7 @@ namespace SCP939
         public void OnHurt()
         {
             // The pain cry plays on every client. Only the host decides on fleeing.
-            if (voice) voice.PlayOneShot(Assets939.Any(new[] { "pain_1", "pain_2", "pain_4" }), 1f);
+            if (voice) voice.PlayOneShot(Assets939.Any("pain_1", "pain_2", "pain_4"), 1f);
             if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
             // He flees at most once every 10 s.
             if (fleeCooldown > 0f) return;
@@ -1199,7 +1199,7 @@ namespace SCP939
                     case State.Lure:
                     default: seq.Clear(); break;
                 }
-                if (state == State.Claw && swing && voice) voice.PlayOneShot(Assets939.Any(new[] { "slash", "swing_1" }), 0.9f);
+                if (state == State.Claw && swing && voice) voice.PlayOneShot(Assets939.Any("slash", "swing_1"), 0.9f);
                 if (state == State.Lunge && voice) voice.PlayOneShot(Assets939.Sound("swing_1"), 1f);
                 if (state == State.Land && variant == 0 && voice) voice.PlayOneShot(Assets939.Sound("exhaustion"), 0.8f);
                 if (state == State.Crouch) Alert("chase_made_sound", 0.8f);
@@ -1227,7 +1227,7 @@ namespace SCP939
                 {
                     stepTimer = 0.45f;
                     if (feet)
-                        feet.PlayOneShot(Assets939.Any(new[] { "footstep1", "footstep2", "footstep3", "footstep4", "footstep5" }),
+                        feet.PlayOneShot(Assets939.Any("footstep1", "footstep2", "footstep3", "footstep4", "footstep5"),
                             Mathf.Clamp(speed / 6f, 0.25f, 0.9f));
                 }
             }
@@ -1342,7 +1342,7 @@ namespace SCP939
             switch (state)
             {
                 case State.Spawn: case State.Roam: case State.Idle: case State.Search: case State.Lure:
-                    next = Assets939.Any(new[] { "idle_breathing", "idle_breathing_2" }); vol = 0.55f; break;
+                    next = Assets939.Any("idle_breathing", "idle_breathing_2"); vol = 0.55f; break;
                 case State.Run: case State.Crouch: case State.Claw: case State.Flee:
                     next = Assets939.Sound("chase_quiet"); vol = 0.8f; break;
             }
@@ -1382,13 +1382,13 @@ namespace SCP939
         {
             if (!SemiFunc.MasterOnlyRPC(info)) return;
             if (voice)
-                voice.PlayOneShot(kind == 1 ? Assets939.Sound("bite_beta") : Assets939.Any(new[] { "slash_hit_1", "slash_hit_2", "slash_hit_3" }), 1f);
+                voice.PlayOneShot(kind == 1 ? Assets939.Sound("bite_beta") : Assets939.Any("slash_hit_1", "slash_hit_2", "slash_hit_3"), 1f);
 
             PlayerAvatar mine = PlayerController.instance ? PlayerController.instance.playerAvatarScript : null;
             if (mine && mine.photonView && mine.photonView.ViewID == victim)
             {
-                AudioClip stings = Assets939.Any(new[] { "jumpscare_high", "jumpscare_mid", "jumpscare_low" });
-                if (stings)
+                AudioClip sting = Assets939.Any("jumpscare_high", "jumpscare_mid", "jumpscare_low");
+                if (sting)
                 {
                     // The jumpscare is a 2D sound on its own object, removed half a second after
                     // the clip ends.
@@ -1396,8 +1396,8 @@ namespace SCP939
                     var src = go.AddComponent<AudioSource>();
                     src.spatialBlend = 0f;
                     src.outputAudioMixerGroup = voice ? voice.outputAudioMixerGroup : null;
-                    src.PlayOneShot(stings, 0.9f);
-                    Destroy(go, stings.length + 0.5f);
+                    src.PlayOneShot(sting, 0.9f);
+                    Destroy(go, sting.length + 0.5f);
                 }
                 if (GameDirector.instance && GameDirector.instance.CameraShake)
                     GameDirector.instance.CameraShake.Shake(6f, 0.4f);
