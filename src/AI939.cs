@@ -20,7 +20,7 @@ namespace SCP939
 
         private const float ClawRange = 3.2f;
         private const float LungeMin = 3f;
-        private const int ChunkBytes = 6000;
+        internal const int ChunkBytes = 6000;
         private static float LungeMax => Plugin.LungeRange.Value;
 
         // The shape.

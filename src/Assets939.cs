@@ -12,7 +12,7 @@ namespace SCP939
     internal static class Assets939
     {
         // Audio assets are stored as raw 24 kHz mono 16-bit PCM.
-        private const int SoundRate = 24000;
+        internal const int SoundRate = 24000;
         private static readonly Dictionary<string, AudioClip> sounds = new Dictionary<string, AudioClip>();
         private static readonly Dictionary<string, Texture2D> textures = new Dictionary<string, Texture2D>();
         private static readonly HashSet<string> missing = new HashSet<string>();

@@ -13,10 +13,8 @@ namespace SCP939
     /// </summary>
     internal static class Mimic
     {
-        // The sound assets' format: 24 kHz mono 16-bit.
-        private const int Rate = 24000;
-        // 40 chunks of 6000 bytes, two bytes a sample.
-        private const int MaxSamples = 40 * 6000 / 2;
+        // What 40 chunks carry, two bytes a sample; talk is kept in the sound assets' format.
+        private const int MaxSamples = 40 * AI939.ChunkBytes / 2;
         private const int Keep = 3;
         private static readonly HashSet<int> talked = new HashSet<int>();
         private static readonly List<float[]> clips = new List<float[]>();
@@ -47,7 +45,7 @@ namespace SCP939
             bool talking = me && me.voiceChat && me.voiceChat.clipLoudness > 0.015f;
             if (talking && !mic && Microphone.devices.Length > 0)
             {
-                mic = Microphone.Start(null, true, 10, Rate);
+                mic = Microphone.Start(null, true, 10, Assets939.SoundRate);
                 lastPosition = 0;
                 wrapped = false;
             }
@@ -60,7 +58,7 @@ namespace SCP939
             Microphone.End(null);
             // The last samples up to the end of the talk, at most what 40 chunks carry.
             int count = Math.Min(wrapped ? mic.samples : position, MaxSamples);
-            if (count >= Rate / 2)
+            if (count >= Assets939.SoundRate / 2)
             {
                 var data = new float[count];
                 mic.GetData(data, (position - count + mic.samples) % mic.samples);
@@ -92,7 +90,7 @@ namespace SCP939
         public static void PlayClip(AudioSource source, float[] samples)
         {
             if (!source || samples.Length == 0) return;
-            var clip = AudioClip.Create("SCP-939 Mimic", samples.Length, 1, Rate, false);
+            var clip = AudioClip.Create("SCP-939 Mimic", samples.Length, 1, Assets939.SoundRate, false);
             clip.SetData(samples, 0);
             source.clip = clip;
             source.Play();
