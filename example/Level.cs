@@ -133,7 +133,7 @@ namespace SCP939.Example
             foreach (var line in lines) Command(line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries));
         }
 
-        private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        private static float Number(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         private void Command(string[] a)
         {
@@ -142,7 +142,7 @@ namespace SCP939.Example
             {
                 case "player":
                     if (!Players.TryGetValue(a[1], out var p)) p = Players[a[1]] = AddPlayer(a[1]);
-                    p.transform.position = new Vector3(F(a[2]), 0, F(a[3]));
+                    p.transform.position = new Vector3(Number(a[2]), 0, Number(a[3]));
                     break;
                 case "move":
                     p = Players[a[1]];
@@ -151,14 +151,14 @@ namespace SCP939.Example
                     p.isCrouching = a[2] == "crouch";
                     break;
                 case "talk":
-                    talkUntil[Players[a[1]]] = Time.time + F(a[2]);
+                    talkUntil[Players[a[1]]] = Time.time + Number(a[2]);
                     break;
                 case "noise":
-                    SemiFunc.EnemyInvestigate(new Vector3(F(a[1]), 0, F(a[2])), 10f, a.Length > 3 && a[3] == "path");
+                    SemiFunc.EnemyInvestigate(new Vector3(Number(a[1]), 0, Number(a[2])), 10f, a.Length > 3 && a[3] == "path");
                     break;
                 case "spawn":
                     var setup = new[] { Director.enemiesDifficulty1, Director.enemiesDifficulty2, Director.enemiesDifficulty3 }.SelectMany(l => l).First(s => s.name.Contains("SCP-939"));
-                    var spawned = Object.Instantiate(setup.spawnObjects[0].Prefab, new Vector3(F(a[1]), 0, F(a[2])), Quaternion.identity);
+                    var spawned = Object.Instantiate(setup.spawnObjects[0].Prefab, new Vector3(Number(a[1]), 0, Number(a[2])), Quaternion.identity);
                     Scp = spawned.GetComponentInChildren<AI939>();
                     spawned.GetComponent<EnemyParent>().Spawn();
                     break;
@@ -166,7 +166,7 @@ namespace SCP939.Example
                     Scp.GetComponent<EnemyHealth>().Hurt(int.Parse(a[1]), Vector3.zero);
                     break;
                 case "stun":
-                    Scp.GetComponent<Enemy>().StunTimer = F(a[1]);
+                    Scp.GetComponent<Enemy>().StunTimer = Number(a[1]);
                     break;
                 case "despawn":
                     Scp.GetComponent<Enemy>().CurrentState = EnemyState.Despawn;
@@ -175,7 +175,7 @@ namespace SCP939.Example
                     PhotonNetwork.InRoom = true;
                     break;
                 case "wait":
-                    Wait(F(a[1]));
+                    Wait(Number(a[1]));
                     break;
                 default:
                     Console.WriteLine($"unknown command: {string.Join(" ", a)}");

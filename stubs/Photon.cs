@@ -2,6 +2,7 @@
 // master client; an RPC runs the [PunRPC] method on this machine's copy when its target takes in
 // the local client. InRoom is the singleplayer/multiplayer switch.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -15,7 +16,7 @@ namespace Photon.Pun
     {
         public int ActorNumber { get; }
         private Player(int actor) => ActorNumber = actor;
-        private static readonly System.Collections.Generic.Dictionary<int, Player> players = new System.Collections.Generic.Dictionary<int, Player>();
+        private static readonly Dictionary<int, Player> players = new Dictionary<int, Player>();
         public static Player Get(int actor) => players.TryGetValue(actor, out var p) ? p : players[actor] = new Player(actor);
         public bool IsLocal => this == PhotonNetwork.LocalPlayer;
     }
