@@ -575,6 +575,7 @@ internal static class Builder939
                 continue;
             }
 
+            var space = collider.transform;
             IEnumerable<Vector3> corners;
             switch (collider)
             {
@@ -614,7 +615,7 @@ internal static class Builder939
             {
                 // The local corner goes to world space and then into body space, so collider
                 // offsets, rotations and scales all count.
-                low = Mathf.Min(low, body.InverseTransformPoint(collider.transform.TransformPoint(corner)).y);
+                low = Mathf.Min(low, body.InverseTransformPoint(space.TransformPoint(corner)).y);
             }
         }
 
